@@ -355,12 +355,13 @@ namespace BackupApp
             if (IsRegistered)
             {
                 await EnforceRemoteLicenseAsync();
+                StartLicenseWatchdog();
             }
 
             if (!IsRegistered)
             {
                 EnsureInstallFolderPermissionsOnce();
-                var (created, _, _) = _trialManager.CheckLocalTrial();
+                var (created, _) = _trialManager.CheckLocalTrial();
             }
             if (!IsRegistered)
             {
@@ -1183,7 +1184,7 @@ namespace BackupApp
             try
             {
                 Directory.CreateDirectory(folder);
-                bool ok = IcaclsHelper.GrantFullControlToEveryone(folder, AppendLog);
+                bool ok = FolderPermissionHelper.EnsureFolderWithEveryoneFullControl(folder);
                 MessageBox.Show(this,
                     ok ? "تم منح صلاحية الكتابة الكاملة لهذا المجلد بنجاح." : "تعذّر ضبط الصلاحيات تلقائياً - راجع السجل بالأسفل.",
                     "إصلاح الصلاحيات", MessageBoxButtons.OK, ok ? MessageBoxIcon.Information : MessageBoxIcon.Warning);

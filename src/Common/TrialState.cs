@@ -1,0 +1,8 @@
+public enum TrialState
+{
+    NotInitialized,
+    Active,
+    Expired,
+    EndedByDeletion,
+    NoTrialData
+}

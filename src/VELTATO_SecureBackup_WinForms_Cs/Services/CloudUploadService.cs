@@ -1,0 +1,16 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using BackupApp.Models;
+
+namespace BackupApp.Services
+{
+    public class CloudUploadService
+    {
+        public Task<List<BackupHistoryItem>> ListRemoteAsync(string rclonePath, string remote, Action<string> log)
+            => throw new NotImplementedException("issue 7: Cloud through rclone");
+
+        public Task<bool> DownloadFileAsync(string rclonePath, string remotePath, string destFolder, Action<string> log)
+            => throw new NotImplementedException("issue 7: Cloud through rclone");
+    }
+}
