@@ -67,6 +67,17 @@ public static class Ui
     /// While it is in use, every modal dialog that opens is handed to answer (which sets its fields
     /// and returns the DialogResult to close it with); message boxes are recorded in Messages.
     /// </summary>
+    /// <summary>Answers Mono's folder dialog as a user would: picks the folder, then presses its OK button.</summary>
+    public static DialogResult PickFolder(Form dialog, string folder)
+    {
+        var owner = dialog.GetType().GetField("owner", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(dialog);
+        ((FolderBrowserDialog)owner!).SelectedPath = folder;
+        All(dialog).OfType<Button>().First(b => b.Text == "OK").PerformClick();
+        return DialogResult.None;
+    }
+
+    private static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
+
     public sealed class Dialogs : IDisposable
     {
         private readonly System.Windows.Forms.Timer _timer = new() { Interval = 50 };
@@ -82,7 +93,8 @@ public static class Ui
                 {
                     if (!form.Modal || !form.Visible || !_seen.Add(form)) continue;
                     Messages.Add(form.Text + ": " + string.Join(" ", AllText(form)));
-                    form.DialogResult = answer(form);
+                    var result = answer(form);
+                    if (result != DialogResult.None) form.DialogResult = result;
                 }
             };
             _timer.Start();
