@@ -10,31 +10,41 @@ namespace SecureBackup.Tests;
 /// </summary>
 public static class Ui
 {
-    private static readonly object Gate = new();
+    private static readonly System.Collections.Concurrent.BlockingCollection<Action> Work = new();
 
+    // One UI thread for the whole run: Mono's WindowsFormsSynchronizationContext posts every
+    // continuation to the thread that first made it, so the windows' async work must stay there.
+    private static readonly Thread UiThread = StartUiThread();
+
+    private static Thread StartUiThread()
+    {
+        var thread = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            foreach (var work in Work.GetConsumingEnumerable()) work();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return thread;
+    }
+
+    /// <summary>Runs body on the UI thread, and disposes the windows it left.</summary>
     public static void Run(Action body)
     {
-        lock (Gate)
+        ExceptionDispatchInfo? error = null;
+        using var done = new ManualResetEventSlim();
+        Work.Add(() =>
         {
-            ExceptionDispatchInfo? error = null;
-            var thread = new Thread(() =>
+            try { body(); }
+            catch (Exception ex) { error = ExceptionDispatchInfo.Capture(ex); }
+            finally
             {
-                try
-                {
-                    SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-                    body();
-                }
-                catch (Exception ex) { error = ExceptionDispatchInfo.Capture(ex); }
-                finally
-                {
-                    foreach (var f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose();
-                }
-            });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            thread.Join();
-            error?.Throw();
-        }
+                foreach (var f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose();
+                done.Set();
+            }
+        });
+        done.Wait();
+        error?.Throw();
     }
 
     /// <summary>Pumps messages until the task ends, then returns its result.</summary>
@@ -48,6 +58,28 @@ public static class Ui
             Thread.Sleep(10);
         }
         task.GetAwaiter().GetResult();
+    }
+
+    /// <summary>Pumps messages until the condition holds (the windows' startup work runs in the background).</summary>
+    public static void Until(Func<bool> condition, int seconds = 60)
+    {
+        var until = DateTime.Now.AddSeconds(seconds);
+        while (!condition())
+        {
+            if (DateTime.Now > until) throw new TimeoutException("the window did not get there");
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
+    }
+
+    /// <summary>Opens the settings window and waits until its start-up trial check has shown its message.</summary>
+    public static BackupApp.MainForm SettingsWindow(Dialogs dialogs)
+    {
+        int before = dialogs.Messages.Count;
+        var form = new BackupApp.MainForm();
+        form.Show();
+        Until(() => dialogs.Messages.Skip(before).Any(m => m.Contains("تجرب")));
+        return form;
     }
 
     public static object? Call(object target, string method, params object[] args)
