@@ -2,6 +2,8 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using BackupApp;
+using BackupApp.Models;
+using BackupApp.Services;
 using Xunit;
 
 namespace SecureBackup.Tests;
@@ -11,15 +13,14 @@ public sealed class SqlStandIn : IDisposable
 {
     private readonly Process _process;
     public int Port { get; }
-    public string Data { get; }
     public string BackupDir { get; }
 
-    public SqlStandIn(string root, bool express = false)
+    public SqlStandIn(string folder, bool express = false)
     {
-        Data = Directory.CreateDirectory(Path.Combine(root, "sql-data")).FullName;
-        BackupDir = Directory.CreateDirectory(Path.Combine(root, "sql-backup")).FullName;
+        var data = Directory.CreateDirectory(Path.Combine(folder, "data")).FullName;
+        BackupDir = Directory.CreateDirectory(Path.Combine(folder, "backup")).FullName;
         foreach (var db in new[] { "master", "model", "msdb", "tempdb", "Sales", "Stock", "HR" })
-            File.WriteAllText(Path.Combine(Data, db + ".mdf"), "pages of " + db);
+            File.WriteAllText(Path.Combine(data, db + ".mdf"), "pages of " + db);
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         Port = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -28,7 +29,7 @@ public sealed class SqlStandIn : IDisposable
         var repo = new DirectoryInfo(AppContext.BaseDirectory);
         while (!Directory.Exists(Path.Combine(repo.FullName, "stubs", "sqlserver"))) repo = repo.Parent!;
         _process = Process.Start(new ProcessStartInfo("python3",
-            $"\"{Path.Combine(repo.FullName, "stubs", "sqlserver", "sqlserver.py")}\" --port {Port} --data \"{Data}\" " +
+            $"\"{Path.Combine(repo.FullName, "stubs", "sqlserver", "sqlserver.py")}\" --port {Port} --data \"{data}\" " +
             $"--backup-dir \"{BackupDir}\" --user sa --password Pa55w0rd{(express ? " --express" : "")}")
             { UseShellExecute = false, RedirectStandardOutput = true })!;
         _process.StandardOutput.ReadLine(); // "listening"
@@ -49,7 +50,7 @@ public class SqlServerTests : TestHome
     [Fact]
     public void TestConnectionLoadDatabasesAndDefaultStagingFromTheWindow()
     {
-        using var sql = new SqlStandIn(Root);
+        using var sql = new SqlStandIn(Dir("sql"));
         Ui.Run(() =>
         {
             using var d = new Ui.Dialogs(f => DialogResult.OK);
@@ -78,5 +79,43 @@ public class SqlServerTests : TestHome
             Ui.CallAsync(form, "UseSqlDefaultStagingAsync");
             Assert.Equal(sql.BackupDir, Ui.Field<TextBox>(form, "_txtStagingPath").Text);
         });
+    }
+
+    [Fact]
+    public async Task BackupRunWithSqlServerSourceLeavesOneBakPerDatabase()
+    {
+        using var sql = new SqlStandIn(Dir("sql"));
+        var settings = AccessSettings();
+        settings.SourceType = DatabaseSourceType.SqlServer;
+        settings.SqlConnectionString = sql.ConnectionString();
+        settings.EncryptBackups = true;
+        settings.EncryptionPassphraseProtected = CredentialProtector.Protect("passphrase");
+        settings.OfflineEnabled = true;
+        settings.OfflineBackupPath = Dir("nas");
+        var log = new List<string>();
+
+        // no database ticked: every user database, zipped and encrypted, in both destinations
+        await new BackupOrchestrator(Logger(log)).RunFullBackupAsync(settings);
+        foreach (var dest in new[] { settings.LocalBackupPath, settings.OfflineBackupPath })
+            Assert.Equal(new[] { "HR.bak.zip.enc", "Sales.bak.zip.enc", "Stock.bak.zip.enc" },
+                Directory.GetFiles(Directory.GetDirectories(dest).Single()).Select(Path.GetFileName).OrderBy(n => n));
+
+        // two ticked, plain: the server's copy of each database
+        settings.SelectedDatabases = new() { "Sales", "HR" };
+        settings.CompressBackups = settings.EncryptBackups = settings.OfflineEnabled = false;
+        settings.LocalBackupPath = Dir("local2");
+        await new BackupOrchestrator(Logger(log)).RunFullBackupAsync(settings);
+        var run = Directory.GetDirectories(settings.LocalBackupPath).Single();
+        Assert.Equal(new[] { "HR.bak", "Sales.bak" }, Directory.GetFiles(run).Select(Path.GetFileName).OrderBy(n => n));
+        Assert.Equal("pages of Sales", File.ReadAllText(Path.Combine(run, "Sales.bak")));
+
+        // Express edition refuses COMPRESSION: the retry without it still gives a .bak; an unknown database is logged and skipped
+        using var express = new SqlStandIn(Dir("express"), express: true);
+        settings.SqlConnectionString = express.ConnectionString();
+        settings.SelectedDatabases = new() { "Stock", "Nope" };
+        settings.LocalBackupPath = Dir("local3");
+        await new BackupOrchestrator(Logger(log)).RunFullBackupAsync(settings);
+        Assert.Equal(new[] { "Stock.bak" }, Directory.GetFiles(Directory.GetDirectories(settings.LocalBackupPath).Single()).Select(Path.GetFileName));
+        Assert.Contains(log, l => l.Contains("Nope") && l.Contains("Database 'Nope' does not exist."));
     }
 }
