@@ -54,8 +54,7 @@ public class SqlServerTests : TestHome
         Ui.Run(() =>
         {
             using var d = new Ui.Dialogs(f => DialogResult.OK);
-            var form = new MainForm();
-            form.Show();
+            var form = Ui.SettingsWindow(d);
             var conn = Ui.Field<TextBox>(form, "_txtConnectionString");
 
             conn.Text = sql.ConnectionString();
