@@ -10,31 +10,41 @@ namespace SecureBackup.Tests;
 /// </summary>
 public static class Ui
 {
-    private static readonly object Gate = new();
+    private static readonly System.Collections.Concurrent.BlockingCollection<Action> Work = new();
 
+    // One UI thread for the whole run: Mono's WindowsFormsSynchronizationContext posts every
+    // continuation to the thread that first made it, so the windows' async work must stay there.
+    private static readonly Thread UiThread = StartUiThread();
+
+    private static Thread StartUiThread()
+    {
+        var thread = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            foreach (var work in Work.GetConsumingEnumerable()) work();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return thread;
+    }
+
+    /// <summary>Runs body on the UI thread, and disposes the windows it left.</summary>
     public static void Run(Action body)
     {
-        lock (Gate)
+        ExceptionDispatchInfo? error = null;
+        using var done = new ManualResetEventSlim();
+        Work.Add(() =>
         {
-            ExceptionDispatchInfo? error = null;
-            var thread = new Thread(() =>
+            try { body(); }
+            catch (Exception ex) { error = ExceptionDispatchInfo.Capture(ex); }
+            finally
             {
-                try
-                {
-                    SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-                    body();
-                }
-                catch (Exception ex) { error = ExceptionDispatchInfo.Capture(ex); }
-                finally
-                {
-                    foreach (var f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose();
-                }
-            });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            thread.Join();
-            error?.Throw();
-        }
+                foreach (var f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose();
+                done.Set();
+            }
+        });
+        done.Wait();
+        error?.Throw();
     }
 
     /// <summary>Pumps messages until the task ends, then returns its result.</summary>
@@ -48,6 +58,28 @@ public static class Ui
             Thread.Sleep(10);
         }
         task.GetAwaiter().GetResult();
+    }
+
+    /// <summary>Pumps messages until the condition holds (the windows' startup work runs in the background).</summary>
+    public static void Until(Func<bool> condition, int seconds = 60)
+    {
+        var until = DateTime.Now.AddSeconds(seconds);
+        while (!condition())
+        {
+            if (DateTime.Now > until) throw new TimeoutException("the window did not get there");
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
+    }
+
+    /// <summary>Opens the settings window and waits until its start-up trial check has shown its message.</summary>
+    public static BackupApp.MainForm SettingsWindow(Dialogs dialogs)
+    {
+        int before = dialogs.Messages.Count;
+        var form = new BackupApp.MainForm();
+        form.Show();
+        Until(() => dialogs.Messages.Skip(before).Any(m => m.Contains("تجرب")));
+        return form;
     }
 
     public static object? Call(object target, string method, params object[] args)
@@ -67,6 +99,17 @@ public static class Ui
     /// While it is in use, every modal dialog that opens is handed to answer (which sets its fields
     /// and returns the DialogResult to close it with); message boxes are recorded in Messages.
     /// </summary>
+    /// <summary>Answers Mono's folder dialog as a user would: picks the folder, then presses its OK button.</summary>
+    public static DialogResult PickFolder(Form dialog, string folder)
+    {
+        var owner = dialog.GetType().GetField("owner", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(dialog);
+        ((FolderBrowserDialog)owner!).SelectedPath = folder;
+        All(dialog).OfType<Button>().First(b => b.Text == "OK").PerformClick();
+        return DialogResult.None;
+    }
+
+    private static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
+
     public sealed class Dialogs : IDisposable
     {
         private readonly System.Windows.Forms.Timer _timer = new() { Interval = 50 };
@@ -82,7 +125,8 @@ public static class Ui
                 {
                     if (!form.Modal || !form.Visible || !_seen.Add(form)) continue;
                     Messages.Add(form.Text + ": " + string.Join(" ", AllText(form)));
-                    form.DialogResult = answer(form);
+                    var result = answer(form);
+                    if (result != DialogResult.None) form.DialogResult = result;
                 }
             };
             _timer.Start();
