@@ -76,13 +76,15 @@ Subsystem sftp internal-sftp
 CONF
 ssh-keygen -A >/dev/null
 
-# stop what an earlier run started, by its pid
+# stop what an earlier run started, by its pid, and wait until it has gone
 for name in ftp ftps sshd; do
   f="$RUN/$name.pid"
-  [ -f "$f" ] && kill "$(cat "$f")" 2>/dev/null || true
+  [ -f "$f" ] || continue
+  pid=$(cat "$f")
+  kill "$pid" 2>/dev/null || true
+  for _ in $(seq 50); do kill -0 "$pid" 2>/dev/null || break; sleep 0.1; done
   rm -f "$f"
 done
-sleep 0.5
 
 for name in ftp ftps; do
   setsid /usr/sbin/vsftpd "$CONF/vsftpd-$name.conf" </dev/null &>/dev/null &

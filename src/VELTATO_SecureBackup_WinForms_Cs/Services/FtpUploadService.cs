@@ -47,9 +47,9 @@ namespace BackupApp.Services
                     bool ftps = protocol == FtpProtocolType.Ftps;
                     foreach (var dir in Parents(folder))
                     {
-                        // قد يكون المجلد موجوداً مسبقاً؛ فشل الرفع بعده يكشف أي خطأ حقيقي
+                        // 550: المجلد موجود مسبقاً (أو لا يُنشأ، فيفشل الرفع بعده برسالة واضحة)
                         try { using (Ftp(ftps, host, port, user, password, passive, dir, WebRequestMethods.Ftp.MakeDirectory).GetResponse()) { } }
-                        catch (WebException) { }
+                        catch (WebException e) when ((e.Response as FtpWebResponse)?.StatusCode == FtpStatusCode.ActionNotTakenFileUnavailable) { }
                     }
                     var request = Ftp(ftps, host, port, user, password, passive, target, WebRequestMethods.Ftp.UploadFile);
                     using (var input = File.OpenRead(localFile))
@@ -84,7 +84,8 @@ namespace BackupApp.Services
                 // أسطر LIST بصيغة ls في يونكس: الصلاحيات ... الحجم الشهر اليوم الوقت الاسم
                 List<string[]> List(string path)
                 {
-                    using var response = Ftp(ftps, host, port, user, password, passive, path, WebRequestMethods.Ftp.ListDirectoryDetails).GetResponse();
+                    // الشرطة في آخر المسار تجعل الطلب يدخل المجلد أولاً، فيفشل إن لم يكن موجوداً
+                    using var response = Ftp(ftps, host, port, user, password, passive, path + "/", WebRequestMethods.Ftp.ListDirectoryDetails).GetResponse();
                     using var reader = new StreamReader(response.GetResponseStream());
                     return reader.ReadToEnd().Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
                         .Select(line => line.Split(new[] { ' ' }, 9, StringSplitOptions.RemoveEmptyEntries))
