@@ -31,12 +31,16 @@ def name(segment):
 
 
 class Handler(BaseHTTPRequestHandler):
+    def head(self, code, ctype, length):
+        self.send_response(code)
+        self.send_header("Content-Type", ctype)
+        self.send_header("Content-Length", str(length))
+        self.send_header("Connection", "close")  # one request per connection, said plainly to the client
+        self.end_headers()
+
     def reply(self, code, data):
         body = json.dumps(data).encode()
-        self.send_response(code)
-        self.send_header("Content-Type", "application/json")
-        self.send_header("Content-Length", str(len(body)))
-        self.end_headers()
+        self.head(code, "application/json", len(body))
         self.wfile.write(body)
 
     def handle_request(self, method):
@@ -82,10 +86,7 @@ class Handler(BaseHTTPRequestHandler):
             os.replace(incoming, final)
             return self.reply(200, {"size": size, "sha256": sha})
         if action == "download" and len(parts) == 3 and method == "GET" and os.path.isfile(final):
-            self.send_response(200)
-            self.send_header("Content-Type", "application/octet-stream")
-            self.send_header("Content-Length", str(os.path.getsize(final)))
-            self.end_headers()
+            self.head(200, "application/octet-stream", os.path.getsize(final))
             with open(final, "rb") as f:
                 shutil.copyfileobj(f, self.wfile)
             return None

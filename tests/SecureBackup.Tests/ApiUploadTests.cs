@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Reflection;
 using System.Security.Cryptography;
 using BackupApp;
 using BackupApp.Models;
@@ -101,13 +100,7 @@ public class ApiUploadTests : TestHome
         var restore = Dir("restore");
         Ui.Run(() =>
         {
-            // Mono's folder dialog is a form whose "owner" field is the FolderBrowserDialog
-            using var d = new Ui.Dialogs(f =>
-            {
-                if (f.GetType().GetField("owner", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(f) is FolderBrowserDialog fb)
-                    fb.SelectedPath = restore;
-                return DialogResult.OK;
-            });
+            using var d = new Ui.Dialogs(f => f.Text == "Browse For Folder" ? Ui.PickFolder(f, restore) : DialogResult.OK);
             var form = new MainForm();
             form.Show();
             Ui.Field<ComboBox>(form, "_cmbHistorySource").SelectedIndex = 3;
