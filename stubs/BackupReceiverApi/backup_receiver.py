@@ -2,7 +2,7 @@
 # Stand-in for BackupReceiverApi, the company's server program that VELTATO SecureBackup's
 # "API over HTTPS" destination talks to (the real one can't be had). Python 3 standard library only;
 # plain HTTP on the loopback address.
-#   python3 backup_receiver.py PORT API_KEY FOLDER      (PORT 0: any free port; the one taken is printed)
+#   python3 backup_receiver.py --port PORT --key API_KEY --folder FOLDER   (port 0: any free one; it prints its address)
 # Every request needs the header "X-Api-Key: API_KEY" (401 otherwise). Files are kept as FOLDER/<run>/<file>;
 # an upload in progress is kept as FOLDER/.incoming/<run>/<file> until it is completed.
 #   GET  /api/backups/ping                          -> {"status": "ok"}
@@ -11,6 +11,7 @@
 #   PUT  /api/backups/upload/<run>/<file>?offset=N  body = the chunk at N -> {"received": ...} (409 if N != held)
 #   POST /api/backups/upload/<run>/<file>/complete  -> {"size", "sha256"} measured here, file moved into place
 #   GET  /api/backups/download/<run>/<file>         -> the file's bytes
+import argparse
 import datetime
 import hashlib
 import json
@@ -124,10 +125,13 @@ def list_backups():
 
 
 if __name__ == "__main__":
-    if len(sys.argv) != 4:
-        sys.exit("usage: backup_receiver.py PORT API_KEY FOLDER")
-    KEY, ROOT = sys.argv[2], os.path.abspath(sys.argv[3])
+    args = argparse.ArgumentParser(description="Stand-in for BackupReceiverApi")
+    args.add_argument("--port", type=int, required=True)
+    args.add_argument("--key", required=True)
+    args.add_argument("--folder", required=True)
+    args = args.parse_args()
+    KEY, ROOT = args.key, os.path.abspath(args.folder)
     os.makedirs(ROOT, exist_ok=True)
-    server = ThreadingHTTPServer(("127.0.0.1", int(sys.argv[1])), Handler)
+    server = ThreadingHTTPServer(("127.0.0.1", args.port), Handler)
     print("listening on http://127.0.0.1:%d" % server.server_address[1], flush=True)
     server.serve_forever()

@@ -19,9 +19,9 @@ public sealed class ApiReceiver : IDisposable
     {
         Folder = folder;
         var dir = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(dir, "stubs"))) dir = Path.GetDirectoryName(dir)!;
+        while (!Directory.Exists(Path.Combine(dir, "stubs", "BackupReceiverApi"))) dir = Path.GetDirectoryName(dir)!;
         var script = Path.Combine(dir, "stubs", "BackupReceiverApi", "backup_receiver.py");
-        _process = Process.Start(new ProcessStartInfo("python3", $"\"{script}\" 0 {Key} \"{folder}\"")
+        _process = Process.Start(new ProcessStartInfo("python3", $"\"{script}\" --port 0 --key {Key} --folder \"{folder}\"")
             { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
         _process.ErrorDataReceived += (_, e) => { lock (Requests) if (e.Data != null) Requests.Add(e.Data); };
         _process.BeginErrorReadLine();
@@ -32,7 +32,11 @@ public sealed class ApiReceiver : IDisposable
     public void Hold(string run, string file, byte[] bytes) =>
         File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(Path.Combine(Folder, ".incoming", run)).FullName, file), bytes);
 
-    public void Dispose() { _process.Kill(); _process.Dispose(); }
+    public void Dispose()
+    {
+        try { _process.Kill(); } catch { }
+        _process.Dispose();
+    }
 }
 
 public class ApiUploadTests : TestHome
@@ -63,8 +67,7 @@ public class ApiUploadTests : TestHome
         Ui.Run(() =>
         {
             using var d = new Ui.Dialogs(_ => DialogResult.OK);
-            var form = new MainForm();
-            form.Show();
+            var form = Ui.SettingsWindow(d);
             Ui.Field<ComboBox>(form, "_cmbFtpProtocol").SelectedIndex = 0;
             foreach (var (url, key, said) in new[] { (server.Url, ApiReceiver.Key, "تم الاتصال"), (server.Url, "wrong", "رفض مفتاح"),
                          ("http://127.0.0.1:1", ApiReceiver.Key, "تعذّر الوصول"), ("", ApiReceiver.Key, "أدخل رابط الـ API أولاً") })
@@ -101,8 +104,7 @@ public class ApiUploadTests : TestHome
         Ui.Run(() =>
         {
             using var d = new Ui.Dialogs(f => f.Text == "Browse For Folder" ? Ui.PickFolder(f, restore) : DialogResult.OK);
-            var form = new MainForm();
-            form.Show();
+            var form = Ui.SettingsWindow(d);
             Ui.Field<ComboBox>(form, "_cmbHistorySource").SelectedIndex = 3;
             Ui.CallAsync(form, "RefreshHistoryAsync");
             var grid = Ui.Field<DataGridView>(form, "_dgvHistory");
