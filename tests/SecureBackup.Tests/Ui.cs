@@ -95,10 +95,6 @@ public static class Ui
     public static T Field<T>(object target, string name) =>
         (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(target)!;
 
-    /// <summary>
-    /// While it is in use, every modal dialog that opens is handed to answer (which sets its fields
-    /// and returns the DialogResult to close it with); message boxes are recorded in Messages.
-    /// </summary>
     /// <summary>Answers Mono's folder dialog as a user would: picks the folder, then presses its OK button.</summary>
     public static DialogResult PickFolder(Form dialog, string folder)
     {
@@ -110,6 +106,10 @@ public static class Ui
 
     private static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
 
+    /// <summary>
+    /// While it is in use, every modal dialog that opens is handed to answer (which sets its fields
+    /// and returns the DialogResult to close it with); message boxes are recorded in Messages.
+    /// </summary>
     public sealed class Dialogs : IDisposable
     {
         private readonly System.Windows.Forms.Timer _timer = new() { Interval = 50 };
