@@ -100,7 +100,7 @@ public class BackupRunTests : TestHome
         SettingsService.Save(settings);
         Ui.Run(() =>
         {
-            var tray = new TrayApplicationContext(startMinimized: true);
+            var tray = Ui.Tray(startMinimized: true);
             var running = typeof(TrayApplicationContext).GetField("_backupRunning", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!;
             running.SetValue(tray, true);
             Ui.CallAsync(tray, "RunBackupNowAsync", true);

@@ -93,9 +93,7 @@ public class ScheduleTests : TestHome
         int Runs() => Directory.GetDirectories(settings.LocalBackupPath).Length;
         Ui.Run(() =>
         {
-            var tray = new TrayApplicationContext(startMinimized: true); // schedule still off at its own first check
-            using var icon = Ui.Field<NotifyIcon>(tray, "_trayIcon");
-            using var timer = Ui.Field<System.Windows.Forms.Timer>(tray, "_schedulerTimer");
+            var tray = Ui.Tray(startMinimized: true); // schedule still off at its own first check
             void Check(string time)
             {
                 settings.ScheduleEnabled = true;

@@ -39,6 +39,8 @@ public static class Ui
             catch (Exception ex) { error = ExceptionDispatchInfo.Capture(ex); }
             finally
             {
+                foreach (var tray in Trays) { Field<System.Windows.Forms.Timer>(tray, "_schedulerTimer").Dispose(); Field<NotifyIcon>(tray, "_trayIcon").Dispose(); }
+                Trays.Clear();
                 foreach (var f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose();
                 done.Set();
             }
@@ -70,6 +72,16 @@ public static class Ui
             Application.DoEvents();
             Thread.Sleep(10);
         }
+    }
+
+    private static readonly List<BackupApp.TrayApplicationContext> Trays = new();
+
+    /// <summary>Starts the tray application; its scheduler's timer and icon go when the body ends.</summary>
+    public static BackupApp.TrayApplicationContext Tray(bool startMinimized = false)
+    {
+        var tray = new BackupApp.TrayApplicationContext(startMinimized);
+        Trays.Add(tray);
+        return tray;
     }
 
     /// <summary>Opens the settings window and waits until its start-up trial check has shown its message.</summary>

@@ -25,11 +25,11 @@ public class WindowsTests : TestHome
     {
         Ui.Run(() =>
         {
-            var tray = new TrayApplicationContext(startMinimized: true);
+            var tray = Ui.Tray(startMinimized: true);
             Assert.Empty(Application.OpenForms.OfType<OperatorForm>());
             tray.Dispose();
 
-            tray = new TrayApplicationContext();
+            tray = Ui.Tray();
             var first = Open<OperatorForm>();
             first.WindowState = FormWindowState.Minimized;
             Ui.Call(tray, "ShowOperatorForm");
@@ -51,7 +51,7 @@ public class WindowsTests : TestHome
                 if (f is PinDialog) Ui.Field<TextBox>(f, "_txtPin").Text = pin;
                 return DialogResult.OK;
             });
-            var tray = new TrayApplicationContext();
+            var tray = Ui.Tray();
             var link = Link(Open<OperatorForm>(), "⚙ الإعدادات الكاملة (للمسؤول)");
 
             Click(link);
@@ -72,7 +72,7 @@ public class WindowsTests : TestHome
         {
             var answer = DialogResult.No;
             using var dialogs = new Ui.Dialogs(_ => answer);
-            var tray = new TrayApplicationContext();
+            var tray = Ui.Tray();
             Ui.Call(tray, "ExitApplication");
             Assert.Contains("هل تريد الخروج فعلاً", dialogs.Messages.Last());
             Assert.True(Ui.Field<NotifyIcon>(tray, "_trayIcon").Visible);
