@@ -39,6 +39,8 @@ public static class Ui
             catch (Exception ex) { error = ExceptionDispatchInfo.Capture(ex); }
             finally
             {
+                foreach (var tray in Trays) { Field<System.Windows.Forms.Timer>(tray, "_schedulerTimer").Dispose(); Field<NotifyIcon>(tray, "_trayIcon").Dispose(); }
+                Trays.Clear();
                 foreach (var f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose();
                 done.Set();
             }
@@ -72,6 +74,16 @@ public static class Ui
         }
     }
 
+    private static readonly List<BackupApp.TrayApplicationContext> Trays = new();
+
+    /// <summary>Starts the tray application; its scheduler's timer and icon go when the body ends.</summary>
+    public static BackupApp.TrayApplicationContext Tray(bool startMinimized = false)
+    {
+        var tray = new BackupApp.TrayApplicationContext(startMinimized);
+        Trays.Add(tray);
+        return tray;
+    }
+
     /// <summary>Opens the settings window and waits until its start-up trial check has shown its message.</summary>
     public static BackupApp.MainForm SettingsWindow(Dialogs dialogs)
     {
@@ -95,10 +107,6 @@ public static class Ui
     public static T Field<T>(object target, string name) =>
         (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(target)!;
 
-    /// <summary>
-    /// While it is in use, every modal dialog that opens is handed to answer (which sets its fields
-    /// and returns the DialogResult to close it with); message boxes are recorded in Messages.
-    /// </summary>
     /// <summary>Answers Mono's folder dialog as a user would: picks the folder, then presses its OK button.</summary>
     public static DialogResult PickFolder(Form dialog, string folder)
     {
@@ -110,6 +118,10 @@ public static class Ui
 
     private static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
 
+    /// <summary>
+    /// While it is in use, every modal dialog that opens is handed to answer (which sets its fields
+    /// and returns the DialogResult to close it with); message boxes are recorded in Messages.
+    /// </summary>
     public sealed class Dialogs : IDisposable
     {
         private readonly System.Windows.Forms.Timer _timer = new() { Interval = 50 };
