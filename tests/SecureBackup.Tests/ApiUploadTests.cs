@@ -18,9 +18,7 @@ public sealed class ApiReceiver : IDisposable
     public ApiReceiver(string folder)
     {
         Folder = folder;
-        var dir = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(dir, "stubs", "BackupReceiverApi"))) dir = Path.GetDirectoryName(dir)!;
-        var script = Path.Combine(dir, "stubs", "BackupReceiverApi", "backup_receiver.py");
+        var script = Path.Combine(TestHome.Stub("BackupReceiverApi"), "backup_receiver.py");
         _process = Process.Start(new ProcessStartInfo("python3", $"\"{script}\" --port 0 --key {Key} --folder \"{folder}\"")
             { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
         _process.ErrorDataReceived += (_, e) => { lock (Requests) if (e.Data != null) Requests.Add(e.Data); };

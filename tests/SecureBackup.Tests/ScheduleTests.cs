@@ -14,9 +14,7 @@ public class ScheduleTests : TestHome
 
     public ScheduleTests()
     {
-        var dir = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(dir, "stubs", "schtasks"))) dir = Path.GetDirectoryName(dir)!;
-        Environment.SetEnvironmentVariable("PATH", Path.Combine(dir, "stubs", "schtasks") + Path.PathSeparator + OriginalPath);
+        Environment.SetEnvironmentVariable("PATH", Stub("schtasks") + Path.PathSeparator + OriginalPath);
         Environment.SetEnvironmentVariable("SCHTASKS_STORE", Dir("tasks"));
     }
 

@@ -26,10 +26,8 @@ public sealed class SqlStandIn : IDisposable
         Port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
 
-        var repo = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(repo.FullName, "stubs", "sqlserver"))) repo = repo.Parent!;
         _process = Process.Start(new ProcessStartInfo("python3",
-            $"\"{Path.Combine(repo.FullName, "stubs", "sqlserver", "sqlserver.py")}\" --port {Port} --data \"{data}\" " +
+            $"\"{Path.Combine(TestHome.Stub("sqlserver"), "sqlserver.py")}\" --port {Port} --data \"{data}\" " +
             $"--backup-dir \"{BackupDir}\" --user sa --password Pa55w0rd{(express ? " --express" : "")}")
             { UseShellExecute = false, RedirectStandardOutput = true })!;
         _process.StandardOutput.ReadLine(); // "listening"

@@ -21,6 +21,14 @@ public abstract class TestHome : IDisposable
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Dir("data"));
     }
 
+    /// <summary>The path of stubs/name in the checkout the tests were built from.</summary>
+    public static string Stub(string name)
+    {
+        var dir = AppContext.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(dir, "stubs", name))) dir = Path.GetDirectoryName(dir)!;
+        return Path.Combine(dir, "stubs", name);
+    }
+
     protected string Dir(string name) => Directory.CreateDirectory(Path.Combine(Root, name)).FullName;
 
     /// <summary>Settings with only the local destination on, an Access folder of two files as source.</summary>
