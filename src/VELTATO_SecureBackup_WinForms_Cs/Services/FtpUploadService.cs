@@ -167,7 +167,7 @@ namespace BackupApp.Services
             FileName = name,
             SizeBytes = size,
             RemotePath = remotePath,
-            Timestamp = DateTime.TryParseExact(run, "yyyy-MM-dd_HH-mm-ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out var t) ? t : modified,
+            Timestamp = DateTime.TryParseExact(run, BackupOrchestrator.RunFolderFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out var t) ? t : modified,
         };
 
         private static string Join(string folder, string name) => folder.TrimEnd('/') + "/" + name;
