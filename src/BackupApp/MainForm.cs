@@ -981,6 +981,7 @@ namespace BackupApp
 
             _txtConnectionString.Text = _settings.SqlConnectionString;
             _chkIncludeSystemDb.Checked = _settings.IncludeSystemDatabases;
+            foreach (var db in _settings.SelectedDatabases) _clbDatabases.Items.Add(db, true);
             _txtAccessFolder.Text = _settings.AccessFolderPath;
             _txtStagingPath.Text = _settings.StagingPath;
 
@@ -1133,7 +1134,7 @@ namespace BackupApp
             {
                 var dbs = await _sqlService.GetDatabaseNamesAsync(_txtConnectionString.Text.Trim(), _chkIncludeSystemDb.Checked);
                 _clbDatabases.Items.Clear();
-                foreach (var db in dbs) _clbDatabases.Items.Add(db);
+                foreach (var db in dbs) _clbDatabases.Items.Add(db, _settings.SelectedDatabases.Contains(db));
                 AppendLog($"تم تحميل {dbs.Count} قاعدة بيانات.");
             }
             catch (Exception ex)

@@ -75,6 +75,25 @@ public class SqlServerTests : TestHome
 
             Ui.CallAsync(form, "UseSqlDefaultStagingAsync");
             Assert.Equal(sql.BackupDir, Ui.Field<TextBox>(form, "_txtStagingPath").Text);
+
+            // two ticked and the window closed: opened again they are still ticked, Run now backs up only
+            // those two and keeps them in settings.json, and loading the list again keeps them ticked
+            list.SetItemChecked(list.Items.IndexOf("Sales"), true);
+            list.SetItemChecked(list.Items.IndexOf("Stock"), true);
+            var local = Dir("local");
+            Ui.Field<TextBox>(form, "_txtLocalPath").Text = local;
+            Ui.Field<CheckBox>(form, "_chkOfflineEnabled").Checked = false;
+            form.Close();
+            form = Ui.SettingsWindow(d);
+            list = Ui.Field<CheckedListBox>(form, "_clbDatabases");
+            Assert.Equal(new[] { "Sales", "Stock" }, list.CheckedItems.Cast<string>());
+            Ui.CallAsync(form, "RunBackupAsync");
+            Assert.Equal(new[] { "Sales.bak.zip", "Stock.bak.zip" },
+                Directory.GetFiles(Directory.GetDirectories(local).Single()).Select(Path.GetFileName).OrderBy(n => n));
+            Assert.Equal(new[] { "Sales", "Stock" }, SettingsService.Load().SelectedDatabases);
+            Ui.CallAsync(form, "LoadDatabasesAsync");
+            Assert.Equal(7, list.Items.Count);
+            Assert.Equal(new[] { "Sales", "Stock" }, list.CheckedItems.Cast<string>());
         });
     }
 
