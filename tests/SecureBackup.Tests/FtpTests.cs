@@ -46,7 +46,7 @@ public class FtpTests : TestHome
     {
         var settings = AccessSettings();
         var source = Path.Combine(settings.AccessFolderPath, "sales.accdb");
-        var bytes = new byte[300_000];
+        var bytes = new byte[3_000_000];
         new Random(7).NextBytes(bytes);
         File.WriteAllBytes(source, bytes);
         settings.LocalEnabled = false;
