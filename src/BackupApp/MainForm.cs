@@ -99,6 +99,7 @@ namespace BackupApp
 
         // ---------- مكونات تبويب "السجل والاسترجاع" ----------
         private ComboBox _cmbHistorySource = null!;
+        private int _historyListedSource; // المصدر الذي حُمّلت منه صفوف السجل المعروضة
         private Button _btnRefreshHistory = null!, _btnDownloadSelected = null!;
         private DataGridView _dgvHistory = null!;
         private Label _lblHistoryHint = null!;
@@ -1306,6 +1307,7 @@ namespace BackupApp
             SaveSettingsFromUi(showMessage: false);
             SetBusy(true, "جارٍ تحميل السجل...");
             _dgvHistory.Rows.Clear();
+            _historyListedSource = _cmbHistorySource.SelectedIndex;
 
             try
             {
@@ -1374,7 +1376,7 @@ namespace BackupApp
             {
                 bool ok = false;
 
-                switch (_cmbHistorySource.SelectedIndex)
+                switch (_historyListedSource)
                 {
                     case 0:
                     case 1:

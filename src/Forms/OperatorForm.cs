@@ -23,6 +23,7 @@ public class OperatorForm : Form
     private Button _btnSaveSchedule = null!;
     private Label _lblNextRunInfo = null!;
     private ComboBox _cmbHistorySource = null!;
+    private int _historyListedSource; // المصدر الذي حُمّلت منه صفوف السجل المعروضة
     private Button _btnRefreshHistory = null!;
     private Button _btnDownloadSelected = null!;
     private DataGridView _dgvHistory = null!;
@@ -374,6 +375,7 @@ public class OperatorForm : Form
         _settings = SettingsService.Load();
         SetBusy(true, "جارٍ تحميل السجل...");
         _dgvHistory.Rows.Clear();
+        _historyListedSource = _cmbHistorySource.SelectedIndex;
         try
         {
             List<BackupHistoryItem> items;
@@ -455,7 +457,7 @@ public class OperatorForm : Form
         try
         {
             bool ok;
-            switch (_cmbHistorySource.SelectedIndex)
+            switch (_historyListedSource)
             {
                 case 0:
                 case 1:

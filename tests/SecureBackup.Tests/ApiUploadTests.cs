@@ -108,6 +108,7 @@ public class ApiUploadTests : TestHome
             var grid = Ui.Field<DataGridView>(form, "_dgvHistory");
             Assert.Equal(2, grid.Rows.Count);
             grid.Rows[0].Selected = true;
+            Ui.Field<ComboBox>(form, "_cmbHistorySource").SelectedIndex = 4;
             Ui.CallAsync(form, "DownloadSelectedHistoryItemAsync");
             var item = (BackupHistoryItem)grid.Rows[0].Tag;
             Assert.Equal(Sha(Path.Combine(run, item.FileName)), Sha(Path.Combine(restore, item.FileName)));

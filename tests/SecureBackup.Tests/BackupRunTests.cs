@@ -143,6 +143,7 @@ public class BackupRunTests : TestHome
             var item = (BackupHistoryItem)grid.Rows[1].Tag;
             Assert.StartsWith(settings.LocalBackupPath, item.RemotePath);
             grid.Rows[1].Selected = true;
+            Ui.Field<ComboBox>(form, "_cmbHistorySource").SelectedIndex = 3;
             Ui.CallAsync(form, "DownloadSelectedAsync");
             Assert.Equal("data of " + item.FileName, File.ReadAllText(Path.Combine(target, item.FileName)));
         });
