@@ -7,14 +7,17 @@ using System.Security.Principal;
 /// حل جذري لمشكلة الصلاحيات:
 /// بدلاً من الاعتماد على تنفيذ الأوامر النصية (icacls) التي قد تفشل لأسباب كثيرة
 /// (تسمية الحسابات المحلية بالعربية، الحاجة لرفع الصلاحيات، إلخ)،
-/// نمنح مجموعة "Everyone" (SID ثابت = S-1-1-0) صلاحية التحكم الكاملة عبر API .NET مباشرة،
+/// نمنح المستخدم الحالي وحسابات الخدمات (NT SERVICE\ALL SERVICES، ومنها حساب خدمة SQL Server) صلاحية التحكم الكاملة عبر API .NET مباشرة،
 /// للمجلد نفسه وكل ما بداخله، وما ينشأ داخله مستقبلاً بالوراثة.
 /// وعند رفض الوصول يُجرَّب icacls برفع الصلاحيات كحل احتياطي.
 /// </summary>
 public static class FolderPermissionHelper
 {
+    // لا Everyone: فلا يقرأ مستخدم محلي آخر النسخ غير المشفّرة ولا يستبدل ملفات البرنامج
+    private static readonly SecurityIdentifier AllServices = new("S-1-5-80-0"); // NT SERVICE\ALL SERVICES
+
     /// <summary>
-    /// منح Everyone صلاحية التحكم الكاملة على المجلد (مع الوراثة) وينشئه إن لم يكن موجوداً.
+    /// منح المستخدم الحالي وحسابات الخدمات صلاحية التحكم الكاملة على المجلد (مع الوراثة) وينشئه إن لم يكن موجوداً.
     /// يرجع true عند النجاح.
     /// </summary>
     public static bool EnsureFolderWithEveryoneFullControl(string path)
@@ -29,15 +32,17 @@ public static class FolderPermissionHelper
             var info = new DirectoryInfo(path);
             DirectorySecurity security = info.GetAccessControl();
 
-            var everyone = new SecurityIdentifier(WellKnownSidType.WorldSid, null); // S-1-1-0
-            var rule = new FileSystemAccessRule(
-                everyone,
-                FileSystemRights.FullControl,
-                InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
-                PropagationFlags.None,
-                AccessControlType.Allow);
+            foreach (var grantee in new[] { WindowsIdentity.GetCurrent().User, AllServices })
+            {
+                var rule = new FileSystemAccessRule(
+                    grantee,
+                    FileSystemRights.FullControl,
+                    InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
+                    PropagationFlags.None,
+                    AccessControlType.Allow);
 
-            security.AddAccessRule(rule);
+                security.AddAccessRule(rule);
+            }
             info.SetAccessControl(security);
             return true;
         }
@@ -62,7 +67,7 @@ public static class FolderPermissionHelper
             var psi = new ProcessStartInfo
             {
                 FileName = "icacls.exe",
-                Arguments = $"\"{argPath}\" /grant Everyone:(OI)(CI)F /T /C",
+                Arguments = $"\"{argPath}\" /grant *{WindowsIdentity.GetCurrent().User.Value}:(OI)(CI)F *{AllServices.Value}:(OI)(CI)F /T /C",
                 UseShellExecute = true,
                 Verb = "runas",
                 WindowStyle = ProcessWindowStyle.Hidden,
