@@ -20,7 +20,7 @@ public static class FolderPermissionHelper
     /// منح المستخدم الحالي وحسابات الخدمات صلاحية التحكم الكاملة على المجلد (مع الوراثة) وينشئه إن لم يكن موجوداً.
     /// يرجع true عند النجاح.
     /// </summary>
-    public static bool EnsureFolderWithEveryoneFullControl(string path)
+    public static bool EnsureFolderWithUserAndServicesFullControl(string path)
     {
         if (string.IsNullOrWhiteSpace(path)) return false;
 

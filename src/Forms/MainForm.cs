@@ -411,7 +411,7 @@ namespace BackupApp
                     return; // تم تنفيذها سابقاً
 
                 var installRoot = GetInstallRootFolder();
-                if (FolderPermissionHelper.EnsureFolderWithEveryoneFullControl(installRoot))
+                if (FolderPermissionHelper.EnsureFolderWithUserAndServicesFullControl(installRoot))
                 {
                     BackupApp.Properties.Settings.Default.InstallPermissionsGranted = true;
                     BackupApp.Properties.Settings.Default.Save();
@@ -1186,7 +1186,7 @@ namespace BackupApp
             try
             {
                 Directory.CreateDirectory(folder);
-                bool ok = FolderPermissionHelper.EnsureFolderWithEveryoneFullControl(folder);
+                bool ok = FolderPermissionHelper.EnsureFolderWithUserAndServicesFullControl(folder);
                 MessageBox.Show(this,
                     ok ? "تم منح صلاحية الكتابة الكاملة لهذا المجلد بنجاح." : "تعذّر ضبط الصلاحيات تلقائياً - راجع السجل بالأسفل.",
                     "إصلاح الصلاحيات", MessageBoxButtons.OK, ok ? MessageBoxIcon.Information : MessageBoxIcon.Warning);

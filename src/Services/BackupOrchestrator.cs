@@ -43,7 +43,7 @@ namespace BackupApp.Services
             string staging = string.IsNullOrWhiteSpace(settings.StagingPath)
                 ? Path.Combine(Path.GetTempPath(), "VELTATO_SecureBackup")
                 : settings.StagingPath;
-            if (!FolderPermissionHelper.EnsureFolderWithEveryoneFullControl(staging))
+            if (!FolderPermissionHelper.EnsureFolderWithUserAndServicesFullControl(staging))
                 _logger.Log("تنبيه: تعذّر منح صلاحيات مجلد التجهيز تلقائياً: " + staging);
             string runStaging = Directory.CreateDirectory(Path.Combine(staging, runFolder)).FullName;
 
