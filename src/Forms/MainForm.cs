@@ -696,10 +696,10 @@ namespace BackupApp
         private void BuildProtectionTab(TabPage tab)
         {
             // ضغط الملفات
-            var tlEncrypt = new TableLayoutPanel { AutoSize = true, ColumnCount = 1, Dock = DockStyle.Top };
-            tlEncrypt.Controls.Add(_chkCompressBackups, 0, 0);
+            var tlCompress = new TableLayoutPanel { AutoSize = true, ColumnCount = 1, Dock = DockStyle.Top };
+            tlCompress.Controls.Add(_chkCompressBackups, 0, 0);
             var cardCompress = MakeCard("الضغط");
-            cardCompress.Controls.Add(tlEncrypt);
+            cardCompress.Controls.Add(tlCompress);
 
             var tlEncAlg = new TableLayoutPanel { AutoSize = true, ColumnCount = 1, Dock = DockStyle.Top };
             tlEncAlg.Controls.Add(_chkEncryptBackups, 0, 0);
