@@ -106,7 +106,7 @@ public class ChangePinForm : Form
         AcceptButton = btnSave;
         CancelButton = btnCancel;
 
-        Shown += (_, _) => (_hasExistingPin ? (Control)_txtCurrentPin : _txtNewPin).Focus();
+        Shown += (_, _) => (_hasExistingPin ? _txtCurrentPin : _txtNewPin).Focus();
     }
 
     private static Label MakeFieldLabel(string text) => new()
